@@ -5,7 +5,7 @@ using System.Diagnostics.CodeAnalysis;
 
 public partial class MainPage : ContentPage
 {
-    private string _serverUrl = "http://192.168.1.152:3001";
+    private string _serverUrl = Environment.GetEnvironmentVariable("ELVINO_SERVER_URL") ?? "http://192.168.1.152:3001";
     private string _deviceToken = string.Empty;
     private readonly HttpClient _http = new HttpClient();
     private List<ContentItem> _playlist = new();
