@@ -94,9 +94,8 @@ public partial class MainPage : ContentPage
                 Aspect = Aspect.AspectFit
             };
             Content = player;
-            // The item's Duration overrides the content's. 10 s applies only when Content is null,
-            // because ContentData.Duration is a non-nullable int that defaults to 0. For example,
-            // null and 15 gives 15000 ms.
+            // The item's Duration overrides the content's; 10 s applies when neither gives one.
+            // For example, null and 15 gives 15000 ms.
             var duration = item.Duration ?? item.Content?.Duration ?? 10;
             var durationMs = duration * 1000;
             // The previous timer is stopped before it is replaced, so only one advance is ever
@@ -183,5 +182,5 @@ public class ContentData
     public string? Title { get; set; }
     public string? Type { get; set; }
     public string? Url { get; set; }
-    public int Duration { get; set; }
+    public int? Duration { get; set; }
 }

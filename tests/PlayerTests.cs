@@ -187,4 +187,15 @@ public class PlayerTests
         Thread.Sleep(2000);
         Assert.Single(shown);
     }
+
+    [Fact]
+    public void ItemWithNoDurationIsNotPassedOver()
+    {
+        var item = """{"content":{"type":"image","url":"/media/a.png"}}""";
+        Answer = Screen(item, item);
+        var (_, shown) = Show("untimed");
+        WaitFor(() => !shown.IsEmpty, 5);
+        Thread.Sleep(1500);
+        Assert.Single(shown);
+    }
 }
