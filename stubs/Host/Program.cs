@@ -12,11 +12,10 @@ var http = new HttpClient();
 loop.Dispatch(() =>
 {
     var app = MauiProgram.CreateMauiApp().Services.GetRequiredService<IApplication>();
-    var page = (Page)((Window)app.CreateWindow(null!)).Page!;
+    var page = (ContentPage)((Window)app.CreateWindow(null!)).Page!;
     page.PropertyChanged += async (_, e) =>
     {
-        if (e.PropertyName != nameof(ContentPage.Content)
-            || page is not ContentPage { Content: Image { Source: UriImageSource { Uri: var uri } } })
+        if (e.PropertyName != nameof(page.Content) || page.Content is not Image { Source: UriImageSource { Uri: var uri } })
             return;
         var time = DateTime.Now;
         var response = await http.GetAsync(uri);
