@@ -88,10 +88,9 @@ public partial class MainPage : ContentPage
 
         if (item.Content?.Type == "video")
         {
-            var player = new Microsoft.Maui.Controls.Image
+            var player = new Microsoft.Maui.Controls.WebView
             {
-                Source = contentUrl,
-                Aspect = Aspect.AspectFit
+                Source = contentUrl
             };
             Content = player;
             // The item's Duration overrides the content's; 10 s applies when neither gives one.

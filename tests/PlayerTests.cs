@@ -90,6 +90,8 @@ public class PlayerTests
             {
                 if (e.PropertyName == nameof(page.Content) && page.Content is Image { Source: UriImageSource source })
                     shown.Enqueue((DateTime.Now, source.Uri.OriginalString));
+                if (e.PropertyName == nameof(page.Content) && page.Content is WebView { Source: UrlWebViewSource web })
+                    shown.Enqueue((DateTime.Now, "web " + web.Url));
             };
             page.SendAppearing();
             return page;
@@ -136,7 +138,7 @@ public class PlayerTests
         WaitFor(() => shown.Count >= 4, 10);
 
         var first = $"{ServerUrl}/media/a.png?token=order";
-        Assert.Equal([first, absolute, $"{ServerUrl}/media/c.png?token=order", first], shown.Take(4).Select(s => s.Url));
+        Assert.Equal([first, absolute, $"web {ServerUrl}/media/c.png?token=order", first], shown.Take(4).Select(s => s.Url));
         var times = shown.Take(4).Select(s => s.Time).ToArray();
         Assert.All(times.Skip(1).Zip(times), t => Assert.InRange((t.First - t.Second).TotalSeconds, 0.9, 2.5));
     }

@@ -1,5 +1,5 @@
 // Stand-in for the Windows MAUI host: it starts the app on a UI loop, opens its window, and in
-// place of a renderer prints each image the page shows and how many bytes its URL answers.
+// place of a renderer prints each image or web view the page shows and how many bytes its URL answers.
 using ElviNo;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -15,12 +15,18 @@ loop.Dispatch(() =>
     var page = (ContentPage)((Window)app.CreateWindow(null!)).Page!;
     page.PropertyChanged += async (_, e) =>
     {
-        if (e.PropertyName != nameof(page.Content) || page.Content is not Image { Source: UriImageSource { Uri: var uri } })
+        var uri = e.PropertyName != nameof(page.Content) ? null : page.Content switch
+        {
+            Image { Source: UriImageSource image } => image.Uri.OriginalString,
+            WebView { Source: UrlWebViewSource web } => web.Url,
+            _ => null,
+        };
+        if (uri == null)
             return;
         var time = DateTime.Now;
         var response = await http.GetAsync(uri);
         var bytes = await response.Content.ReadAsByteArrayAsync();
-        Console.WriteLine($"{time:HH:mm:ss} {uri} {(int)response.StatusCode} {bytes.Length} bytes");
+        Console.WriteLine($"{time:HH:mm:ss} {page.Content.GetType().Name} {uri} {(int)response.StatusCode} {bytes.Length} bytes");
     };
     page.SendAppearing();
 });
