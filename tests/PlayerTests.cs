@@ -88,9 +88,10 @@ public class PlayerTests
             var page = (MainPage)((Window)Launch().CreateWindow(null!)).Page!;
             page.PropertyChanged += (_, e) =>
             {
-                if (e.PropertyName == nameof(page.Content) && page.Content is Image { Source: UriImageSource source })
+                if (e.PropertyName != nameof(page.Content)) return;
+                if (page.Content is Image { Source: UriImageSource source })
                     shown.Enqueue((DateTime.Now, source.Uri.OriginalString));
-                if (e.PropertyName == nameof(page.Content) && page.Content is WebView { Source: UrlWebViewSource web })
+                else if (page.Content is WebView { Source: UrlWebViewSource web })
                     shown.Enqueue((DateTime.Now, "web " + web.Url));
             };
             page.SendAppearing();

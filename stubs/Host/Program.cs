@@ -1,5 +1,6 @@
 // Stand-in for the Windows MAUI host: it starts the app on a UI loop, opens its window, and in
-// place of a renderer prints each image or web view the page shows and how many bytes its URL answers.
+// place of a renderer prints each image or web view the page shows and how many bytes its URL
+// answers.
 using ElviNo;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
