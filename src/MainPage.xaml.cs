@@ -122,21 +122,21 @@ public partial class MainPage : ContentPage
             // built from the same URL.
             img.HandlerChanged += (s, e) =>
             {
-                var imgHandler = img.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.Image;
-                if (imgHandler != null)
+                var platformImage = img.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.Image;
+                if (platformImage != null)
                 {
-                    imgHandler.Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(contentUrl));
+                    platformImage.Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(contentUrl));
                 }
             };
 
             Content = img;
             // Duration
-            var duration2 = item.Duration ?? item.Content?.Duration ?? 10;
-            var durationMs2 = duration2 * 1000;
+            var duration = item.Duration ?? item.Content?.Duration ?? 10;
+            var durationMs = duration * 1000;
             // Keyingi itemga o'tish
             _timer?.Stop();
             _timer = Dispatcher.CreateTimer();
-            _timer.Interval = TimeSpan.FromMilliseconds(durationMs2);
+            _timer.Interval = TimeSpan.FromMilliseconds(durationMs);
             _timer.Tick += (s, e) =>
             {
                 _timer.Stop();
