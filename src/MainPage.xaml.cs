@@ -88,20 +88,18 @@ public partial class MainPage : ContentPage
 
         if (item.Content?.Type == "video")
         {
-            var player = new Microsoft.Maui.Controls.WebView
+            Content = new Microsoft.Maui.Controls.WebView
             {
                 Source = contentUrl
             };
-            Content = player;
             // The item's Duration overrides the content's; 10 s applies when neither gives one.
-            // For example, null and 15 gives 15000 ms.
+            // For example, null and 15 gives 15 s.
             var duration = item.Duration ?? item.Content?.Duration ?? 10;
-            var durationMs = duration * 1000;
             // The previous timer is stopped before it is replaced, so only one advance is ever
             // pending.
             _timer?.Stop();
             _timer = Dispatcher.CreateTimer();
-            _timer.Interval = TimeSpan.FromMilliseconds(durationMs);
+            _timer.Interval = TimeSpan.FromSeconds(duration);
             _timer.Tick += (s, e) => {
                 _timer.Stop();
                 PlayItem(_currentIndex + 1);
@@ -132,11 +130,10 @@ public partial class MainPage : ContentPage
             Content = img;
             // Duration
             var duration = item.Duration ?? item.Content?.Duration ?? 10;
-            var durationMs = duration * 1000;
             // Keyingi itemga o'tish
             _timer?.Stop();
             _timer = Dispatcher.CreateTimer();
-            _timer.Interval = TimeSpan.FromMilliseconds(durationMs);
+            _timer.Interval = TimeSpan.FromSeconds(duration);
             _timer.Tick += (s, e) =>
             {
                 _timer.Stop();
