@@ -1,8 +1,5 @@
 namespace ElviNo;
 
-using System.Diagnostics.CodeAnalysis;
-using Microsoft.Maui.ApplicationModel;
-
 public partial class App : Application
 {
     public App()

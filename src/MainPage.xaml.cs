@@ -1,7 +1,6 @@
 namespace ElviNo;
 
 using System.Text.Json;
-using System.Diagnostics.CodeAnalysis;
 
 public partial class MainPage : ContentPage
 {
@@ -64,7 +63,7 @@ public partial class MainPage : ContentPage
                 MainThread.BeginInvokeOnMainThread(() => PlayItem(0));
             }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             await Task.Delay(5000);
             MainThread.BeginInvokeOnMainThread(async () => await LoadScreen());
